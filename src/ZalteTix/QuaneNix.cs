@@ -141,7 +141,7 @@ static class Updater {
             if(!Protocol.Matches(file,package)) throw new Exception("Update changed before install");
             // The verified installer is started hidden and told this process id.
             using(Process self=Process.GetCurrentProcess())
-                using(Process updater=Process.Start(new ProcessStartInfo(file,"--automatic --updater-pid "+self.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden}))
+                using(Process installer=Process.Start(new ProcessStartInfo(file,"--automatic --updater-pid "+self.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden}))
                     {}
         }
     }
