@@ -89,7 +89,7 @@ static class Updater {
             // The manifest is capped at 128 KiB (131072 bytes), checked before each chunk is
             // written.
             while((n=input.Read(buf,0,buf.Length))>0) { if(output.Length+n>131072L) throw new Exception("Manifest too large"); output.Write(buf,0,n); }
-            return System.Text.Encoding.UTF8.GetString(output.ToArray());
+            return Encoding.UTF8.GetString(output.ToArray());
         }
     }
     static void Download(Package package,string file) {
